@@ -1,0 +1,71 @@
+using Microsoft.Extensions.Logging;
+using ServiceStack;
+using System;
+using System.IO;
+using System.Net;
+using System.Windows;
+using System.Windows.Media.Imaging;
+
+namespace PelnoZa.Client.Packaging
+{
+	public partial class SplashScreen : Window
+	{
+		private ILogger logger;
+
+		public static readonly DependencyProperty SplashScreenImageProperty = DependencyProperty.Register(StringDecoder.dg(1068422166), typeof(BitmapFrame), typeof(SplashScreen));
+
+		public static readonly DependencyProperty LoadingStatusProperty = DependencyProperty.Register(StringDecoder.dg(1068422158), typeof(string), typeof(SplashScreen));
+
+		public SplashScreen()
+		{
+			InitializeComponent();
+			LoadEmbeddedImage();
+			base.DataContext = this;
+		}
+
+		private void LoadEmbeddedImage()
+		{
+			using Stream stream = typeof(SplashScreen).Assembly.GetManifestResourceStream(StringDecoder.dg(1068422178));
+			BitmapFrame splashScreenImage = BitmapFrame.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+			SplashScreenImage = splashScreenImage;
+		}
+
+		public void ConfigureSplashScreen(ILoggerFactory loggerFactory)
+		{
+			logger = loggerFactory.CreateLogger(StringDecoder.dg(1068422244));
+			using HttpWebResponse response = Common.Http.RestApi.client.Get<HttpWebResponse>(Common.AppSettings.BaseEndpointUrl + StringDecoder.dg(1068422299));
+			using Stream stream = response.GetResponseStream();
+			using MemoryStream memoryStream = new MemoryStream(stream.ReadFully());
+			SplashScreenImage = BitmapFrame.Create(memoryStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+		}
+
+		public BitmapFrame SplashScreenImage
+		{
+			get
+			{
+				return GetValue(SplashScreenImageProperty) as BitmapFrame;
+			}
+			set
+			{
+				SetValue(SplashScreenImageProperty, value);
+			}
+		}
+
+		public string LoadingStatus
+		{
+			get
+			{
+				return GetValue(LoadingStatusProperty) as string;
+			}
+			set
+			{
+				ILogger log = logger;
+				if (log != null)
+				{
+					log.LogDebug(StringDecoder.dg(1068422330) + value + StringDecoder.dg(1068422316), Array.Empty<object>());
+				}
+				SetValue(LoadingStatusProperty, value);
+			}
+		}
+	}
+}

@@ -1,0 +1,15 @@
+namespace PelnoZa.Client.Common
+{
+    [System.Serializable]
+    public struct Point
+    {
+        public int X;
+        public int Y;
+
+        public Point(int x, int y)
+        {
+            X = x;
+            Y = y;
+        }
+    }
+}
