@@ -17,6 +17,17 @@ public static class FileUtilities
         }
     }
 
+    // The folder of that name in the start folder or in the nearest folder above it; null where there is none.
+    public static System.IO.DirectoryInfo FindDirectory(System.IO.DirectoryInfo start, string name)
+    {
+        for (var directory = start; directory != null; directory = directory.Parent)
+        {
+            var candidate = new System.IO.DirectoryInfo(System.IO.Path.Combine(directory.FullName, name));
+            if (candidate.Exists) return candidate;
+        }
+        return null;
+    }
+
     public static async Task DownloadFileAsync(HttpClient httpClient, Uri uri, System.IO.Stream toStream, CancellationToken cancellationToken = default, Action<long, long> progressCallback = null)
     {
         if (uri == null) throw new ArgumentNullException(nameof(uri));

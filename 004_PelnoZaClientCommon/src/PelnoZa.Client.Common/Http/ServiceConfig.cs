@@ -8,6 +8,13 @@ namespace PelnoZa.Client.Common.Http;
 /// </summary>
 public class ServiceConfig
 {
+    public ServiceConfig()
+    {
+        ApiKey = AppSettings.Configuration.GetValue<string>("API_KEY");
+        CloudflareAccessClientId = AppSettings.Configuration.GetValue<string>("CLOUDFLARE_ACCESS_CLIENT_ID");
+        CloudflareAccessClientSecret = AppSettings.Configuration.GetValue<string>("CLOUDFLARE_ACCESS_CLIENT_SECRET");
+    }
+
     private string _apiKey;
     public string ApiKey
     {

@@ -28,15 +28,15 @@ public async ValueTask<InstalledExtensionPackages> InstallAsync(CancellationToke
 {
     if (!dependencies.Any())
     {
-        return new InstalledExtensionPackages(dependencyFilter.GetSourcePackage(), Array.Empty<IDisplayable>());
+        return new InstalledExtensionPackages(dependencyFilter.GetEnvironment(), Array.Empty<IDisplayable>());
     }
 
     using (var cacheContext = new SourceCacheContext())
     {
         if (cleanCache) cacheContext.MaxAge = DateTimeOffset.UtcNow;
 
-        var resolver = new MyPackagePathResolver(dependencyFilter.GetSourcePackage().ExtensionsDirectory, _logger, true);
-        var extractionContext = new PackageExtractionContext(dependencyFilter.GetSourcePackage().PackageSaveMode,
+        var resolver = new MyPackagePathResolver(dependencyFilter.GetEnvironment().ExtensionsDirectory, _logger, true);
+        var extractionContext = new PackageExtractionContext(dependencyFilter.GetEnvironment().PackageSaveMode,
                                                              XmlDocFileSaveMode.Skip,
                                                              ClientPolicyContext.GetClientPolicy(settings.NuGetSettings, _logger),
                                                              _logger);
@@ -92,7 +92,7 @@ public async ValueTask<InstalledExtensionPackages> InstallAsync(CancellationToke
             }
             else
             {
-                reader = new PackageFolderReader(installPath);
+                reader = new PackageArchiveReader(Path.Combine(installPath, resolver.GetPackageFileName(downloadTask)));
             }
 
             // Store data so subsequent sequential logic doesn't have to re-lookup paths
@@ -161,7 +161,7 @@ public async ValueTask<InstalledExtensionPackages> InstallAsync(CancellationToke
                                                        package.Dependencies.Select(r => r.Id)));
         }
 
-        return new InstalledExtensionPackages(dependencyFilter.GetSourcePackage(), dependentPackages);
+        return new InstalledExtensionPackages(dependencyFilter.GetEnvironment(), dependentPackages);
     }
 }
 }

@@ -7,7 +7,7 @@ using Microsoft.Extensions.Configuration;
 using NuGet.Packaging.Core;
 using PelnoZa.Client.Common.PackageLoader;
 
-sealed class PackageDependencyCollector
+sealed partial class PackageDependencyCollector
 {
     readonly IEnumerable<PackageExtensionConfiguration> configuration;
     readonly List<PackageDependency> packages;
@@ -40,7 +40,7 @@ sealed class InstalledPackageSet : PelnoZa.Client.Common.PackageLoader.IInstalla
     }
 }
 
-sealed class PackageConfigurationSource : IConfigurationSource
+sealed partial class PackageConfigurationSource : IConfigurationSource
 {
     private string mode;
     private bool isCs2;

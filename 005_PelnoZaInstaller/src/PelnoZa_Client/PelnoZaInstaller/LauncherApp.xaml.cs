@@ -6,6 +6,7 @@ namespace Launcher
     using Microsoft.Extensions.Logging;
     using PelnoZa.Client.Common;
     using PelnoZa.Client.Common.PackageInterfaces;
+    using PackageLoader = PelnoZa.Client.Common.PackageLoader;
     using PelnoZa.Client.VersionManagement.Contracts;
     using SplashScreen = PelnoZa.Client.Packaging.SplashScreen;
 

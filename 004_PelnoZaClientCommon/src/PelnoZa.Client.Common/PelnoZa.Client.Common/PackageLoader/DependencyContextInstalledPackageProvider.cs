@@ -33,7 +33,7 @@ internal sealed partial class DependencyContextPackageSet : IPackageSetLoader
     /// <param name="packageFilter">The packages the context must provide.</param>
     /// <param name="cancellationToken">A cancellation token.</param>
     /// <returns>The loadable package set.</returns>
-    public async ValueTask<IInstallablePackageSet> LoadAsync(PackageDependencyCollector packageFilter, CancellationToken cancellationToken)
+    public async ValueTask<IInstallablePackageSet> PrepareToLoadPackages(PackageDependencyCollector packageFilter, CancellationToken cancellationToken)
     {
         var context = GetDependencyContext();
         if (context == null)

@@ -50,11 +50,11 @@ internal sealed class PackageGraphLoader : IPackageSetLoader
 
     #region Function Defintiions
 
-    public async ValueTask<IInstallablePackageSet> LoadPackages(PackageDependencyCollector dependencyCollector, CancellationToken cancellationToken)
+    public async ValueTask<IInstallablePackageSet> PrepareToLoadPackages(PackageDependencyCollector dependencyCollector, CancellationToken cancellationToken)
     {
         if (!dependencyCollector.GetPackageConfigurations().Any() && dependencyCollector.GetExtensionProviderDependencies().Count == 0)
         {
-            return new EmptyPackageSet(_dependencyFilter.GetTargetFramework());
+            return new EmptyPackageSet(_dependencyFilter.GetEnvironment());
         }
 
         using SourceCacheContext cacheContext = new SourceCacheContext();
@@ -204,7 +204,7 @@ internal sealed class PackageGraphLoader : IPackageSetLoader
     /// <summary>
     /// Attempts to resolve a package from our list of repositories
     /// </summary>
-    private Task<PackageIdentity?> ResolvePackageIdentity(PackageExtensionConfiguration resource,  SourceCacheContext cacheContext, IEnumerable<SourceRepository> repositories, CancellationToken token) => ResolvePackageIdentity(resource.Package, resource.VersionRange, false, cacheContext, repositories, token);
+    private Task<PackageIdentity?> ResolvePackageIdentity(PackageExtensionConfiguration resource,  SourceCacheContext cacheContext, IEnumerable<SourceRepository> repositories, CancellationToken token) => ResolvePackageIdentity(resource.Package, VersionRange.Parse(resource.Version), resource.PreRelease, cacheContext, repositories, token);
 
     /// <summary>
     /// Resolves the dependency info of a package and, recursively, of its dependencies.

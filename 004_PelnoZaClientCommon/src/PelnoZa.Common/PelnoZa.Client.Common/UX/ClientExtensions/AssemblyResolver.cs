@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 
-internal static class AssemblyResolver
+internal static partial class AssemblyResolver
 {
     private static readonly Assembly ExtensionPackageLoadContextAssembly;
     private static volatile Dictionary<string, AssemblyEntry>? extensionPackageAssemblies;
@@ -15,7 +15,7 @@ internal static class AssemblyResolver
         ExtensionPackageLoadContextAssembly = typeof(AssemblyResolver).Assembly;
     }
 
-    private sealed class AssemblyEntry
+    private sealed partial class AssemblyEntry
     {
         private readonly string assemblyPath;
         private volatile Assembly? resolvedAssembly;

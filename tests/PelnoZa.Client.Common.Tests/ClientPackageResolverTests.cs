@@ -1,0 +1,69 @@
+using System.Runtime.Loader;
+using PelnoZa.Client.Common.PackageInterfaces;
+using PelnoZa.Client.Common.PackageLoader;
+using PelnoZa.Client.VersionManagement.Contracts;
+
+namespace PelnoZa.Client.Common.Tests;
+
+/// <summary>
+/// Loads the stub packages from the local feed, as the launcher and the installer do.
+/// </summary>
+public class ClientPackageResolverTests
+{
+    private const string VersionManagerPackage = "PelnoZa.Client.VersionManager";
+    private const string BasePackage = "PelnoZa.Client.Base";
+
+    public ClientPackageResolverTests()
+    {
+        TestEnvironment.NewDataFolder();
+        TestEnvironment.LoadConfiguration();
+    }
+
+    [Fact]
+    public async Task LoadAsync_VersionManagerInItsOwnContext_DecidesFromItsInput()
+    {
+        var statuses = new List<string>();
+
+        var versionManager = await ClientPackageResolver.LoadAsync<IVersionManagerPackage>(
+            VersionManagerPackage, "[1.0.0,)", false, false, false, "VersionManagerPackages", statuses.Add);
+
+        Assert.NotSame(AssemblyLoadContext.Default, AssemblyLoadContext.GetLoadContext(versionManager.GetType().Assembly));
+        Assert.Contains(statuses, status => status.Contains(VersionManagerPackage));
+        Assert.False(await versionManager.CheckForClientUpdateAsync(["MinimumClientVersion=999.0"], statuses.Add));
+        Assert.Contains("older than the required 999.0", statuses.Last());
+    }
+
+    [Fact]
+    public async Task LoadAsync_BasePackageInTheDefaultContext_Installs()
+    {
+        var basePackage = await ClientPackageResolver.LoadAsync<IBasePackage>(BasePackage, "1.0.0", true, true, true, "ClientPackages");
+
+        Assert.Same(AssemblyLoadContext.Default, AssemblyLoadContext.GetLoadContext(basePackage.GetType().Assembly));
+        Assert.Equal(ExitCode.Success, basePackage.DoInstall());
+        Assert.StartsWith(AppSettings.InstallationId.ToString(), File.ReadAllText(Path.Combine(AppSettings.LocalAppDataDirectory, "installation.txt")));
+        Assert.True(File.Exists(Path.Combine(ClientPackageResolver.GetPackageContentDirectory(BasePackage), "README.txt")));
+    }
+
+    [Fact]
+    public async Task LoadAsync_PurgeFlags_EmptyTheCacheAsTheySay()
+    {
+        var cache = Path.Combine(AppSettings.LocalAppDataDirectory, "ClientPackages");
+        var loaderFolder = Directory.CreateDirectory(Path.Combine(cache, "ContentPackageLoader_old"));
+        var otherFolder = Directory.CreateDirectory(Path.Combine(cache, "other"));
+
+        await ClientPackageResolver.LoadAsync<IBasePackage>(BasePackage, "1.0.0", false, true, true, "ClientPackages");
+        Assert.False(Directory.Exists(loaderFolder.FullName));
+        Assert.True(Directory.Exists(otherFolder.FullName));
+
+        await ClientPackageResolver.LoadAsync<IBasePackage>(BasePackage, "1.0.0", true, false, true, "ClientPackages");
+        Assert.False(Directory.Exists(otherFolder.FullName));
+        Assert.True(Directory.Exists(ClientPackageResolver.GetPackageContentDirectory(BasePackage)));
+    }
+
+    [Fact]
+    public async Task LoadAsync_PackageThatNoSourceHolds_Fails()
+    {
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            ClientPackageResolver.LoadAsync<IBasePackage>("PelnoZa.Client.Missing", "1.0.0", false, false, true, "ClientPackages"));
+    }
+}
