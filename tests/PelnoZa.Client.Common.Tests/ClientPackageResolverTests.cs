@@ -45,25 +45,31 @@ public class ClientPackageResolverTests
     }
 
     [Fact]
-    public async Task LoadAsync_PurgeFlags_EmptyTheCacheAsTheySay()
+    public async Task LoadAsync_ReadsTheCache_AndThePurgeFlagsEmptyItAsTheySay()
     {
+        await ClientPackageResolver.LoadAsync<IBasePackage>(BasePackage, "1.0.0", false, false, true, "ClientPackages");
         var cache = Path.Combine(AppSettings.LocalAppDataDirectory, "ClientPackages");
         var loaderFolder = Directory.CreateDirectory(Path.Combine(cache, "ContentPackageLoader_old"));
-        var otherFolder = Directory.CreateDirectory(Path.Combine(cache, "other"));
+        var installedFolder = Path.Combine(cache, "PelnoZa.Client.Base.1.0.0");
 
+        // Only the loader folders go; the installed package is read from the cache.
         await ClientPackageResolver.LoadAsync<IBasePackage>(BasePackage, "1.0.0", false, true, true, "ClientPackages");
         Assert.False(Directory.Exists(loaderFolder.FullName));
-        Assert.True(Directory.Exists(otherFolder.FullName));
+        Assert.True(Directory.Exists(installedFolder));
 
+        var marker = Path.Combine(installedFolder, "marker");
+        File.WriteAllText(marker, "");
         await ClientPackageResolver.LoadAsync<IBasePackage>(BasePackage, "1.0.0", true, false, true, "ClientPackages");
-        Assert.False(Directory.Exists(otherFolder.FullName));
+        Assert.False(File.Exists(marker));
         Assert.True(Directory.Exists(ClientPackageResolver.GetPackageContentDirectory(BasePackage)));
     }
 
     [Fact]
     public async Task LoadAsync_PackageThatNoSourceHolds_Fails()
     {
-        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
             ClientPackageResolver.LoadAsync<IBasePackage>("PelnoZa.Client.Missing", "1.0.0", false, false, true, "ClientPackages"));
+
+        Assert.Equal("Cannot install an unresolved package set.", error.Message);
     }
 }

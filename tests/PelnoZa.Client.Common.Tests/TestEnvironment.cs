@@ -11,6 +11,13 @@ namespace PelnoZa.Client.Common.Tests;
 /// </summary>
 internal static class TestEnvironment
 {
+    static TestEnvironment()
+    {
+        Environment.SetEnvironmentVariable("DOTNET_USE_POLLING_FILE_WATCHER", "true");
+        Environment.SetEnvironmentVariable("PelnoZa.Client.Common.PELNOZA_NUGET_PACKAGE_URL", Metadata("FeedDirectory"));
+        NewDataFolder();
+    }
+
     public static string Metadata(string key) =>
         typeof(TestEnvironment).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == key).Value!;
 
@@ -30,12 +37,6 @@ internal static class TestEnvironment
     /// </summary>
     public static void LoadConfiguration(params string[] args)
     {
-        Environment.SetEnvironmentVariable("DOTNET_USE_POLLING_FILE_WATCHER", "true");
-        Environment.SetEnvironmentVariable("PelnoZa.Client.Common.PELNOZA_NUGET_PACKAGE_URL", Metadata("FeedDirectory"));
-        if (Environment.GetEnvironmentVariable("XDG_DATA_HOME")?.Contains("pelnoza-tests") != true)
-        {
-            NewDataFolder();
-        }
         AppSettings.LoadConfiguration(args);
         SELBEVELExecutionContext.loggerFactory ??= LoggerFactory.Create(builder => { });
     }
