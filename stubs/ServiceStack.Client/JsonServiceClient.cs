@@ -28,6 +28,7 @@ namespace ServiceStack
 
     public class JsonServiceClient
     {
+        private static readonly HttpClient httpClient = new HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
         private readonly string baseUrl;
 
         public JsonServiceClient(string baseUrl)
@@ -53,7 +54,7 @@ namespace ServiceStack
         /// </summary>
         public ApiResult<TResponse> Api<TResponse>(IReturn<TResponse> request)
         {
-            using var httpClient = new HttpClient { Timeout = Timeout ?? TimeSpan.FromSeconds(100) };
+            using var timeout = new System.Threading.CancellationTokenSource(Timeout ?? TimeSpan.FromSeconds(100));
             using var message = new HttpRequestMessage(HttpMethod.Post, $"{baseUrl}/json/reply/{request.GetType().Name}")
             {
                 Content = new StringContent(request.ToJson(), Encoding.UTF8, "application/json")
@@ -66,7 +67,7 @@ namespace ServiceStack
 
             try
             {
-                using var response = httpClient.Send(message);
+                using var response = httpClient.Send(message, timeout.Token);
                 var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                 if (response.StatusCode == HttpStatusCode.Unauthorized)
                 {
