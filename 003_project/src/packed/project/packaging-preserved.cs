@@ -33,10 +33,18 @@ namespace PelnoZa.Client.Packaging
 		public void ConfigureSplashScreen(ILoggerFactory loggerFactory)
 		{
 			logger = loggerFactory.CreateLogger(StringDecoder.dg(1068422244));
-			using HttpWebResponse response = Common.Http.RestApi.client.Get<HttpWebResponse>(Common.AppSettings.BaseEndpointUrl + StringDecoder.dg(1068422299));
-			using Stream stream = response.GetResponseStream();
-			using MemoryStream memoryStream = new MemoryStream(stream.ReadFully());
-			SplashScreenImage = BitmapFrame.Create(memoryStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+			try
+			{
+				using HttpWebResponse response = Common.Http.RestApi.client.Get<HttpWebResponse>(Common.AppSettings.BaseEndpointUrl + StringDecoder.dg(1068422299));
+				using Stream stream = response.GetResponseStream();
+				using MemoryStream memoryStream = new MemoryStream(stream.ReadFully());
+				SplashScreenImage = BitmapFrame.Create(memoryStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+			}
+			catch (Exception ex)
+			{
+				// The embedded image stays: the splash screen must not stop the program from starting.
+				logger.LogWarning(ex, "Could not load the splash screen image; keeping the embedded one.");
+			}
 		}
 
 		public BitmapFrame SplashScreenImage
