@@ -2,6 +2,7 @@ namespace Launcher
 {
     using System;
     using System.Linq;
+    using System.Threading.Tasks;
     using System.Windows;
     using Microsoft.Extensions.Logging;
     using PelnoZa.Client.Common;
@@ -82,11 +83,12 @@ namespace Launcher
             }
         }
 
-        protected override async void OnExit(ExitEventArgs e)
+        protected override void OnExit(ExitEventArgs e)
         {
             if (basePackage != null)
             {
-                await basePackage.OnExit(e).ConfigureAwait(false);
+                // Wait for the package's cleanup before the process ends; off the UI thread, whose dispatcher is stopping.
+                Task.Run(() => basePackage.OnExit(e)).GetAwaiter().GetResult();
             }
         }
     }
