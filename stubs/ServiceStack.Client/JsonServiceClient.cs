@@ -104,7 +104,7 @@ namespace ServiceStack
     }
 
     /// <summary>
-    /// The sign-in request; the server signs the session out when no credentials come with it.
+    /// The sign-in request; the provider "logout" signs the session out.
     /// </summary>
     public class Authenticate : IReturn<AuthenticateResponse>
     {
@@ -113,10 +113,5 @@ namespace ServiceStack
 
     public class AuthenticateResponse
     {
-    }
-
-    public static class CredentialsAuthProvider
-    {
-        public const string Name = "credentials";
     }
 }

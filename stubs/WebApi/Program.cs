@@ -30,10 +30,16 @@ app.MapPost("/v2/api/json/reply/ClientLoggingParamsRequest", async (HttpRequest 
     return Results.Text(response.ToJson(), "application/json");
 });
 
-// RestApi.CurrentUser = null: an Authenticate request without credentials signs the session out.
+// RestApi.CurrentUser = null: an Authenticate request with the provider "logout" signs the session out. Any other
+// provider wants credentials, and no request of the client's carries them.
 app.MapPost("/v2/api/json/reply/Authenticate", async (HttpRequest request) =>
 {
     var body = (await new StreamReader(request.Body).ReadToEndAsync()).FromJson<Authenticate>();
+    if (body.provider != "logout")
+    {
+        return Results.BadRequest($"Authenticate ({body.provider}): no credentials.");
+    }
+
     Console.WriteLine($"Authenticate ({body.provider}): signed out.");
     return Results.Text(new AuthenticateResponse().ToJson(), "application/json");
 });

@@ -1,4 +1,8 @@
 using System.Runtime.Loader;
+using NuGet.Common;
+using NuGet.Packaging;
+using NuGet.Packaging.Core;
+using NuGet.Versioning;
 using PelnoZa.Client.Common.PackageInterfaces;
 using PelnoZa.Client.Common.PackageLoader;
 using PelnoZa.Client.VersionManagement.Contracts;
@@ -71,5 +75,27 @@ public class ClientPackageResolverTests
             ClientPackageResolver.LoadAsync<IBasePackage>("PelnoZa.Client.Missing", "1.0.0", false, false, true, "ClientPackages"));
 
         Assert.Equal("Cannot install an unresolved package set.", error.Message);
+    }
+
+    [Fact]
+    public async Task MyGetInstalledPath_FindsTheManifestNamedAfterTheId_WaitingOutAManifestThatIsBrieflyUnreadable()
+    {
+        var root = TestEnvironment.NewDataFolder();
+        var resolver = new MyPackagePathResolver(root, NullLogger.Instance);
+        string Manifest(string id) =>
+            Path.Combine(Directory.CreateDirectory(Path.Combine(root, id + ".1.0.0")).FullName, id + ".nuspec");
+        string Nuspec(string id) => $"<package><metadata><id>{id}</id><version>1.0.0</version></metadata></package>";
+
+        File.WriteAllText(Manifest("Installed"), Nuspec("Installed"));
+        Assert.Equal(Path.GetDirectoryName(Manifest("Installed")),
+            resolver.MyGetInstalledPath(new PackageIdentity("Installed", NuGetVersion.Parse("1.0.0")), CancellationToken.None));
+
+        // The manifest can't be read until its file turns up a second later; the lookup tries again after a wait.
+        var target = Path.Combine(root, "Locked.xml");
+        File.CreateSymbolicLink(Manifest("Locked"), target);
+        var unlock = Task.Delay(1000).ContinueWith(_ => File.WriteAllText(target, Nuspec("Locked")));
+        Assert.Equal(Path.GetDirectoryName(Manifest("Locked")),
+            resolver.MyGetInstalledPath(new PackageIdentity("Locked", NuGetVersion.Parse("1.0.0")), CancellationToken.None));
+        await unlock;
     }
 }

@@ -49,7 +49,7 @@ public class RestApiTests : IClassFixture<WebApiServer>
         RestApi.CurrentUser = null;
 
         Assert.Null(RestApi.CurrentUser);
-        Assert.True(server.Printed($"Authenticate ({ServiceStack.CredentialsAuthProvider.Name}): signed out."));
+        Assert.True(server.Printed("Authenticate (logout): signed out."));
         Assert.NotSame(client, RestApi.client);
     }
 }

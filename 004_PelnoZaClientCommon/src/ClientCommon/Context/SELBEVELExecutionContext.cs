@@ -96,7 +96,7 @@ namespace PelnoZa.Client.Common
 					// Dynamo Analytics will scan and fail if file is already in use so we create it fresh and then serilog will try to append
 					File.Delete(logFileNameWithPathCW);
 				}
-				Console.SetOut(new StreamWriter(logFileNameWithPathCW));
+				Console.SetOut(new StreamWriter(logFileNameWithPathCW) { AutoFlush = true });
 
 				//Serilog Console Error
 				string logFileNameWithPath_CE = Path.Combine(LogsPath, Path.GetFileNameWithoutExtension(logFileName) + ".CE.log");
@@ -105,7 +105,7 @@ namespace PelnoZa.Client.Common
 					// Dynamo Analytics will scan and fail if file is already in use so we create it fresh and then serilog will try to append
 					File.Delete(logFileNameWithPath_CE);
 				}
-				Console.SetError(new StreamWriter(logFileNameWithPath_CE));
+				Console.SetError(new StreamWriter(logFileNameWithPath_CE) { AutoFlush = true });
 			}
 
 			var remoteLogEntriesAdded = new List<string>();

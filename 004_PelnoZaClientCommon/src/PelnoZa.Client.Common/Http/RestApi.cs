@@ -85,9 +85,10 @@ public class RestApi
         {
             // dirty flag to determine if the value was changed before raising the event.
             bool valueChanged = false;
-            var oldUser = _currentUser;
+            User oldUser;
             using (TimedLock.Lock(synchlock))
             {
+                oldUser = _currentUser;
                 if (value != _currentUser)
                 {
                     logger.LogInformation($"Setting User from uid: {_currentUser?.userId} to: {value?.userId}");
@@ -100,7 +101,7 @@ public class RestApi
 
                 if (value == null)
                 {
-                    var request = new Authenticate { provider = CredentialsAuthProvider.Name };
+                    var request = new Authenticate { provider = "logout" };
                     client.Api(request);
 
                     _client = null; // destroy the cached authenticated web service client.

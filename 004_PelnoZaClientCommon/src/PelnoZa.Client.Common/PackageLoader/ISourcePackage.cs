@@ -57,7 +57,7 @@ public async ValueTask<InstalledExtensionPackages> InstallAsync(CancellationToke
 
         await Parallel.ForEachAsync(dependencies, parallelOptions, async (downloadTask, ct) =>
         {
-            string logPrefix = $"{++count} of {dependencies.Count()} - {downloadTask.Id} {downloadTask.Version}";
+            string logPrefix = $"{Interlocked.Increment(ref count)} of {dependencies.Count()} - {downloadTask.Id} {downloadTask.Version}";
             OnProgressUpdate?.Invoke(logPrefix);
 
             string installPath = resolver.MyGetInstalledPath(downloadTask, ct);
@@ -70,7 +70,7 @@ public async ValueTask<InstalledExtensionPackages> InstallAsync(CancellationToke
 
                 OnProgressUpdate?.Invoke($"{logPrefix} Retrieving!");
 
-                var downloadResult = await downloadResource.GetDownloadResourceResultAsync( 
+                using var downloadResult = await downloadResource.GetDownloadResourceResultAsync( 
 												  				  downloadTask, 
 											      				  new PackageDownloadContext(cacheContext), 
 												  				  SettingsUtility.GetGlobalPackagesFolder(settings.NuGetSettings), 
@@ -87,12 +87,14 @@ public async ValueTask<InstalledExtensionPackages> InstallAsync(CancellationToke
 														   extractionContext, 
 														   cancellationToken).ConfigureAwait(false);
 
-                reader = downloadResult.PackageReader;
                 installPath = resolver.MyGetInstalledPath(downloadTask, cancellationToken);
+                reader = new PackageFolderReader(installPath);
             }
             else
             {
-                reader = new PackageArchiveReader(Path.Combine(installPath, resolver.GetPackageFileName(downloadTask)));
+                // A package installed without its archive (PACKAGES_INCLUDE_NUPKG false) is read from its folder.
+                string packageFilePath = Path.Combine(installPath, resolver.GetPackageFileName(downloadTask));
+                reader = File.Exists(packageFilePath) ? new PackageArchiveReader(packageFilePath) : new PackageFolderReader(installPath);
             }
 
             // Store data so subsequent sequential logic doesn't have to re-lookup paths

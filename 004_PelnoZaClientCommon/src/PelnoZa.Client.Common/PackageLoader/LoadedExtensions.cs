@@ -55,7 +55,7 @@ namespace PelnoZa.Client.Common.PackageLoader
 
                 IEnumerable<Type> types = loadedExtensionAssembly.GetExportedTypes()
                     .Where(_ => _.IsClass && !_.IsAbstract && typeof(TExtensionEntryPoint).IsAssignableFrom(_));
-                foreach (var type in types)
+                foreach (var type in types.DefaultIfEmpty())
                 {
                     if (type is null)
                     {
@@ -75,7 +75,7 @@ namespace PelnoZa.Client.Common.PackageLoader
             alc.Resolving += (ctx, assemblyName) =>
             {
                 logger.LogDebug($"==> {nameof(ExtensionLoadContext)} Resolving {assemblyName}");
-                return assemblyFolders.AsParallel()
+                return assemblyFolders
                         .Select(folder => Path.Combine(folder, assemblyName.Name + ".dll"))
                         .Select(path =>
                         {
@@ -94,7 +94,7 @@ namespace PelnoZa.Client.Common.PackageLoader
             {
                 logger.LogDebug($"==> Resolving unmangedDLL: {unmanagedDllName}");
 
-                return assemblyFolders.AsParallel().Select(folder =>
+                return assemblyFolders.Select(folder =>
                 {
                     var libraryFilePath = Path.Combine(folder, unmanagedDllName + ".dll");
                     logger.LogDebug($"Searching for assemblyName:{libraryFilePath}");

@@ -178,7 +178,9 @@ namespace PelnoZa.Client.Common.PackageLoader
 
             public void SavePackageSources(IEnumerable<PackageSource> sources)
             {
-                this.testSources.AddRange(sources);
+                var savedSources = sources.ToList();
+                this.testSources.Clear();
+                this.testSources.AddRange(savedSources);
             }
 
             public void UpdatePackageSource(

@@ -53,6 +53,7 @@ namespace PelnoZa.Client.Common
 				{
 					stackTrace = t.Item1;
 					threadId = t.Item2;
+					_lockers.Remove(_lockTarget);
 				}
 			}
 

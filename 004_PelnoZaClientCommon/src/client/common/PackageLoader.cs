@@ -113,7 +113,7 @@ namespace NuGet.Packaging
             packageIdentity.Id.ToLowerInvariant();
             NuGetVersion result = packageIdentity.Version;
             string root = packagePathResolver.Root;
-            string str = packageIdentity.Id + "\\" + PackagingCoreConstants.NuspecExtension;
+            string str = Path.Combine(packagePathResolver.GetPackageDirectoryName(packageIdentity), packagePathResolver.GetManifestFileName(packageIdentity));
             nuspecPath = str;
             nuspecs = CreatePathLookupIterator(root, nuspecPath);
             if (result == (SemanticVersion)null)
@@ -132,7 +132,7 @@ namespace NuGet.Packaging
                             string id = r.NuspecReader.GetId();
                             NuGetVersion version = r.NuspecReader.GetVersion();
 
-                            if ((id == packageIdentity.Id) && (version == packageIdentity.Version))
+                            if (string.Equals(id, packageIdentity.Id, StringComparison.OrdinalIgnoreCase) && (version == packageIdentity.Version))
                             {
                                 list.Add(nuspec);
                             }
@@ -151,9 +151,8 @@ namespace NuGet.Packaging
                                           $"file {nuspec}; try {thisTry} of {maxTries}, may because Anti-Malware software is " +
                                           $"blocking file access: {e}");
 
-                        // Don't await me, because I don't want to delay, I just want to kick off the thread, move on,
-                        // and let the thread count down in the back ground while the rest of the method continues
-                        var unusedReturnValue = Task.Delay(TimeSpan.FromSeconds(0.5), cancellationToken);
+                        // Wait before the next try, so that whatever holds the file can let it go; cancellation ends the wait
+                        cancellationToken.WaitHandle.WaitOne(TimeSpan.FromSeconds(0.5));
                     }
                 }
             }

@@ -10,6 +10,7 @@ using NuGet.Versioning;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlTypes;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.Loader;
@@ -38,7 +39,8 @@ namespace PelnoZa.Client.Common.PackageLoader
 			Action<string> updateStatus = null)
 		{
 			var installedExtensionPackages = await ResolveAsync(packageName, packageVersionRange, purgePackageCache, purgeSELBEVELClientPackages, useDefaultContext, packageCacheFolderName, updateStatus).ConfigureAwait(false);
-			var result = installedExtensionPackages.LoadExtensionMetadatasFromPackages<TInterface>().FirstOrDefault();
+			var result = installedExtensionPackages.LoadExtensionMetadatasFromPackages<TInterface>().FirstOrDefault() ??
+				throw new ExtensionLoadException(string.Format(CultureInfo.CurrentCulture, Resources2.PackageLoader_PackageExtensionMissingFromDist, packageName));
 			var whatLoaded = LoadedExtensions<TInterface>.Construct(result);
 			_logger.LogInformation($"Loaded {typeof(TInterface)} from {packageName} v{result.PackageVersionString}.");
 			ClientPackageLibDirectories[packageName] = Path.GetDirectoryName(result.AssemblyPath);

@@ -26,7 +26,7 @@ namespace PelnoZa.Client.Common.PackageLoader
             _extensionsDirectory = extensionsDirectory;
             _packagesToForceLoadInDefaultContext = packagesToForceLoadInDefaultContext;
 
-            _packageSaveMode = AppSettings.PackagesIncludeNupkg ? PackageSaveMode.Defaultv3 : PackageSaveMode.Defaultv2;
+            _packageSaveMode = AppSettings.PackagesIncludeNupkg ? PackageSaveMode.Defaultv3 : PackageSaveMode.Nuspec | PackageSaveMode.Files;
         }
         public ILoggerFactory LoggerFactory => _loggerFactory;
         public bool UseDefaultContext => _useDefaultContext;

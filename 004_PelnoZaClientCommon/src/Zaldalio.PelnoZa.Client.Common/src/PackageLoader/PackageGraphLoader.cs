@@ -119,7 +119,7 @@ internal sealed class PackageGraphLoader : IPackageSetLoader
 
             var resolver = new PackageResolver();
 
-            var packagesToInstall = resolver.Resolve(resolverContext, CancellationToken.None)
+            var packagesToInstall = resolver.Resolve(resolverContext, cancellationToken)
                 .Select(p => availablePackageDependencyInfo.Values.Single(x => PackageIdentityComparer.Default.Equals(x, p)));
 
             return new ExtensionPackageSet(_sourceSettings, _dependencyFilter, packagesToInstall, explicitlyRequestedPackages, extensionCategoryProviders, _cacheNugetResults, _logger);
