@@ -6,13 +6,6 @@ using System.Net.Http;
 using Microsoft.Extensions.Configuration;
 using PelnoZa.Client.Common;
 
-sealed partial class PackageConfigurationSource
-{
-    // The configuration that names the settings file, and whether failing to load it is an error.
-    public IConfiguration Configuration { get; set; }
-    public bool Required { get; set; }
-}
-
 /// <summary>
 /// Loads the environment's settings file that the app-settings-file argument names, file: or http:, as JSON.
 /// </summary>
