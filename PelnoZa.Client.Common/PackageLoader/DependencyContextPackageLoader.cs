@@ -9,8 +9,28 @@ using System.Reflection;
 using System.Runtime.Versioning;
 using PelnoZa.Client.Common.PackageLoader;
 
-sealed partial class DependencyContextPackageLoader
+sealed class DependencyContextPackageLoader : IDependencyFilter
 {
+    readonly FrameworkReducer frameworkReducer;
+    readonly DependencyContext dependencyContext;
+    readonly NuGetFramework targetFramework;
+    readonly string packagePath;
+    readonly IContentPackageLoaderEnvironment contentPackageLoaderEnvironment;
+    readonly string contentPackageIdPrefix;
+    public DependencyContextPackageLoader(Assembly callingAssembly, string _contentPackageIdPrefix, IContentPackageLoaderEnvironment _contentPackageLoaderEnvironment, string _packagePath)
+    {
+        if (callingAssembly == null)
+        {
+            throw new ArgumentNullException(nameof(callingAssembly));
+        }
+        dependencyContext = DependencyContext.Load(callingAssembly);
+        contentPackageIdPrefix = _contentPackageIdPrefix;
+        targetFramework = NuGetFramework.Parse(GetRuntimeFrameworkName(), DefaultFrameworkNameProvider.Instance);
+        frameworkReducer = new FrameworkReducer();
+        contentPackageLoaderEnvironment = _contentPackageLoaderEnvironment;
+        packagePath = _packagePath;
+    }
+
     public string Name => contentPackageIdPrefix;
 
     public IContentPackageLoaderEnvironment GetEnvironment() => contentPackageLoaderEnvironment;
