@@ -70,8 +70,8 @@ public sealed partial class ClientApplication : Application
                     _logger.LogDebug("Executing operation...");
 
                     IBasePackage? installationPackage = await PelnoZa.Client.Common.PackageLoader.ClientPackageResolver.LoadAsync<IBasePackage>(
-                        AppParameters.ClientPackageFileSearchPattern,
-                        AppSettings.Configuration[AppParameters.ConfigurationKeyHeadless],
+                        AppParameters.ClientBasePackageId,
+                        AppSettings.Configuration[AppParameters.ConfigurationKeyClientBasePackageVersion],
                         true,
                         true,
                         true,
@@ -95,8 +95,8 @@ public sealed partial class ClientApplication : Application
                     _logger.LogDebug("Executing operation...");
 
                     IBasePackage? installationPackage = await PelnoZa.Client.Common.PackageLoader.ClientPackageResolver.LoadAsync<IBasePackage>(
-                        AppParameters.ClientPackageFileSearchPattern,
-                        AppSettings.Configuration[AppParameters.ConfigurationKeyHeadless],
+                        AppParameters.ClientBasePackageId,
+                        AppSettings.Configuration[AppParameters.ConfigurationKeyClientBasePackageVersion],
                         false,
                         false,
                         true,
@@ -149,22 +149,19 @@ public sealed partial class ClientApplication : Application
     [SuppressMessage("Maintainability", "S1751:Loops with at most one iteration should be refactored", Justification = "<Pending>")]
     private static void CleanupUninstallRegistry()
     {
-        string? registryKeyName;
-
         string[] keyNames = Registry.ClassesRoot.GetSubKeyNames().Where(k => AppParameters.RegistryKeyMatchRegEx.Match(k).Success).ToArray();
 
         foreach (string keyName in keyNames)
         {
-            registryKeyName = keyName;
-            _logger!.LogDebug($"Deleting registry key \"{AppParameters.RegistryClassesRootItemName}\\{registryKeyName}\".");
-            Registry.ClassesRoot.DeleteSubKeyTree(registryKeyName, false);
+            _logger!.LogDebug($"Deleting registry key \"{AppParameters.RegistryClassesRootItemName}\\{keyName}\".");
+            Registry.ClassesRoot.DeleteSubKeyTree(keyName, false);
         }
     }
 
     private static void CleanupClickOnce()
     {
         _logger!.LogDebug("Deleting ClickOnce subkeys...");
-        Registry.CurrentUser.DeleteSubKeyTree(AppParameters.RegistryDeveloperSoftwareDevice, false);
+        Registry.CurrentUser.DeleteSubKeyTree(AppParameters.RegistryClickOnceKey, false);
     }
 
     /// <summary>
@@ -249,7 +246,7 @@ public sealed partial class ClientApplication : Application
     /// </summary>
     private static void ConfigureApplication()
     {
-        SELBEVELExecutionContext.Create(true, AppParameters.ExecutionContextName);
+        SELBEVELExecutionContext.Create(true, AppParameters.LogFileName);
 
         _logger = SELBEVELExecutionContext.loggerFactory.CreateLogger("APP");
 

@@ -24,19 +24,19 @@ internal static class AppParameters
     /// <summary>
     /// The id of the client base package.
     /// </summary>
-    public const string ClientPackageFileSearchPattern = "PelnoZa.Client.Base";
+    public const string ClientBasePackageId = "PelnoZa.Client.Base";
 
     /// <summary>
     /// The configuration key of the client base package's version range.
     /// </summary>
-    public const string ConfigurationKeyHeadless = "CLIENT_BASE_PACKAGE_VERSION";
+    public const string ConfigurationKeyClientBasePackageVersion = "CLIENT_BASE_PACKAGE_VERSION";
 
     /// <summary>
     /// The old package files in the application directory.
     /// </summary>
     public const string ApplicationDirectoryFileSearchPattern = "*.nupkg";
 
-    public const string ExecutionContextName = "PelnoZa.Client.InstallerUtils.log";
+    public const string LogFileName = "PelnoZa.Client.InstallerUtils.log";
 
     /// <summary>
     /// The launcher, whose user interface port the firewall rule opens.
@@ -55,7 +55,7 @@ internal static class AppParameters
     /// <summary>
     /// The key under HKEY_CURRENT_USER that the ClickOnce install of the client wrote.
     /// </summary>
-    public const string RegistryDeveloperSoftwareDevice = @"Software\Misalix\PelnoZa Client";
+    public const string RegistryClickOnceKey = @"Software\Misalix\PelnoZa Client";
 }
 
 /// <summary>

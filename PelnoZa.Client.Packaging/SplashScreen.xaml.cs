@@ -20,14 +20,13 @@ namespace PelnoZa.Client.Packaging
 		{
 			InitializeComponent();
 			LoadEmbeddedImage();
-			base.DataContext = this;
+			DataContext = this;
 		}
 
 		private void LoadEmbeddedImage()
 		{
 			using Stream stream = typeof(SplashScreen).Assembly.GetManifestResourceStream(StringDecoder.dg(1068422178));
-			BitmapFrame splashScreenImage = BitmapFrame.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-			SplashScreenImage = splashScreenImage;
+			SplashScreenImage = BitmapFrame.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
 		}
 
 		public void ConfigureSplashScreen(ILoggerFactory loggerFactory)
@@ -67,11 +66,7 @@ namespace PelnoZa.Client.Packaging
 			}
 			set
 			{
-				ILogger log = logger;
-				if (log != null)
-				{
-					log.LogDebug(StringDecoder.dg(1068422330) + value + StringDecoder.dg(1068422316), Array.Empty<object>());
-				}
+				logger?.LogDebug(StringDecoder.dg(1068422330) + value + StringDecoder.dg(1068422316));
 				SetValue(LoadingStatusProperty, value);
 			}
 		}
