@@ -40,11 +40,11 @@ namespace PelnoZa.Client.Common.PackageLoader
 		{
 			var installedExtensionPackages = await ResolveAsync(packageName, packageVersionRange, purgePackageCache, purgeSELBEVELClientPackages, useDefaultContext, packageCacheFolderName, updateStatus).ConfigureAwait(false);
 			var result = installedExtensionPackages.LoadExtensionMetadatasFromPackages<TInterface>().FirstOrDefault() ??
-				throw new ExtensionLoadException(string.Format(CultureInfo.CurrentCulture, Resources2.PackageLoader_PackageExtensionMissingFromDist, packageName));
-			var whatLoaded = LoadedExtensions<TInterface>.Construct(result);
+				throw new ExtensionLoadException(string.Format(CultureInfo.CurrentCulture, PackageLoaderResources.PackageLoader_PackageExtensionMissingFromDist, packageName));
+			var extension = LoadedExtensions<TInterface>.Construct(result);
 			_logger.LogInformation($"Loaded {typeof(TInterface)} from {packageName} v{result.PackageVersionString}.");
 			ClientPackageLibDirectories[packageName] = Path.GetDirectoryName(result.AssemblyPath);
-			return whatLoaded;
+			return extension;
 		}
 		public static async Task<InstalledExtensionPackages> ResolveAsync(string packageName, string packageVersionRange,
 			bool purgePackageCache, bool purgeSELBEVELClientPackages, bool useDefaultContext, string packageCacheFolderName,
@@ -86,8 +86,7 @@ namespace PelnoZa.Client.Common.PackageLoader
 			updateStatus?.Invoke($"Resolving package {packageName} for interface {nameof(IContentPackageLoader)}...");
 			var installablePackageSet = await extensionSetLoader.ResolveExtensionsAsync(sourceSettings, extensionConfigurations, AppSettings.AutoUpdateEnabled, CancellationToken.None).ConfigureAwait(false);
 			updateStatus?.Invoke($"Loading package {packageName} for interface {nameof(IContentPackageLoader)}...");
-			var installedExtensionPackages = await installablePackageSet.InstallAsync(CancellationToken.None, updateStatus).ConfigureAwait(false);
-			return installedExtensionPackages;
+			return await installablePackageSet.InstallAsync(CancellationToken.None, updateStatus).ConfigureAwait(false);
 		}
 	}
 }

@@ -18,7 +18,7 @@ namespace PelnoZa.Client.Common.PackageLoader
         {
             if(!Path.IsPathFullyQualified(extensionsDirectory))
             {
-                throw new ArgumentException(Resources2.sg(), nameof(extensionsDirectory));
+                throw new ArgumentException(PackageLoaderResources.ExtensionsDirectoryNotFullyQualified(), nameof(extensionsDirectory));
             }
 
             _loggerFactory = loggerFactory;

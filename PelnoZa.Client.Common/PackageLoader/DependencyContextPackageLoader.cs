@@ -16,22 +16,22 @@ sealed class DependencyContextPackageLoader : IDependencyFilter
     readonly NuGetFramework targetFramework;
     readonly string packagePath;
     readonly IContentPackageLoaderEnvironment contentPackageLoaderEnvironment;
-    readonly string contentPackageIdPrefix;
-    public DependencyContextPackageLoader(Assembly callingAssembly, string _contentPackageIdPrefix, IContentPackageLoaderEnvironment _contentPackageLoaderEnvironment, string _packagePath)
+    readonly string contentPackageTag;
+    public DependencyContextPackageLoader(Assembly callingAssembly, string _contentPackageTag, IContentPackageLoaderEnvironment _contentPackageLoaderEnvironment, string _packagePath)
     {
         if (callingAssembly == null)
         {
             throw new ArgumentNullException(nameof(callingAssembly));
         }
         dependencyContext = DependencyContext.Load(callingAssembly);
-        contentPackageIdPrefix = _contentPackageIdPrefix;
+        contentPackageTag = _contentPackageTag;
         targetFramework = NuGetFramework.Parse(GetRuntimeFrameworkName(), DefaultFrameworkNameProvider.Instance);
         frameworkReducer = new FrameworkReducer();
         contentPackageLoaderEnvironment = _contentPackageLoaderEnvironment;
         packagePath = _packagePath;
     }
 
-    public string Name => contentPackageIdPrefix;
+    public string Name => contentPackageTag;
 
     public IContentPackageLoaderEnvironment GetEnvironment() => contentPackageLoaderEnvironment;
 

@@ -55,30 +55,30 @@ public async ValueTask<InstalledExtensionPackages> InstallAsync(CancellationToke
 
         var packageDataMap = new ConcurrentDictionary<SourcePackageDependencyInfo, (PackageReaderBase Reader, string InstallPath)>();
 
-        await Parallel.ForEachAsync(dependencies, parallelOptions, async (downloadTask, ct) =>
+        await Parallel.ForEachAsync(dependencies, parallelOptions, async (package, ct) =>
         {
-            string logPrefix = $"{Interlocked.Increment(ref count)} of {dependencies.Count()} - {downloadTask.Id} {downloadTask.Version}";
+            string logPrefix = $"{Interlocked.Increment(ref count)} of {dependencies.Count()} - {package.Id} {package.Version}";
             OnProgressUpdate?.Invoke(logPrefix);
 
-            string installPath = resolver.MyGetInstalledPath(downloadTask, ct);
+            string installPath = resolver.MyGetInstalledPath(package, ct);
 
             PackageReaderBase reader;
 
             if (installPath is null)
             {
-                var downloadResource = await downloadTask.Source.GetResourceAsync<DownloadResource>(cancellationToken).ConfigureAwait(false);
+                var downloadResource = await package.Source.GetResourceAsync<DownloadResource>(cancellationToken).ConfigureAwait(false);
 
                 OnProgressUpdate?.Invoke($"{logPrefix} Retrieving!");
 
                 using var downloadResult = await downloadResource.GetDownloadResourceResultAsync( 
-												  				  downloadTask, 
+												  				  package, 
 											      				  new PackageDownloadContext(cacheContext), 
 												  				  SettingsUtility.GetGlobalPackagesFolder(settings.NuGetSettings), 
 												  				  _logger, 
 												  				  cancellationToken).ConfigureAwait(false);
 
                 _logger.LogInformation($"Package source: {downloadResult.Status} for " +
-                                                       $"{downloadTask.Id} {downloadTask.Version}. Source {downloadTask.Source}");
+                                                       $"{package.Id} {package.Version}. Source {package.Source}");
 
                 OnProgressUpdate?.Invoke($"{logPrefix} Extracting!");
                 await PackageExtractor.ExtractPackageAsync(downloadResult.PackageSource, 
@@ -87,18 +87,18 @@ public async ValueTask<InstalledExtensionPackages> InstallAsync(CancellationToke
 														   extractionContext, 
 														   cancellationToken).ConfigureAwait(false);
 
-                installPath = resolver.MyGetInstalledPath(downloadTask, cancellationToken);
+                installPath = resolver.MyGetInstalledPath(package, cancellationToken);
                 reader = new PackageFolderReader(installPath);
             }
             else
             {
                 // A package installed without its archive (PACKAGES_INCLUDE_NUPKG false) is read from its folder.
-                string packageFilePath = Path.Combine(installPath, resolver.GetPackageFileName(downloadTask));
+                string packageFilePath = Path.Combine(installPath, resolver.GetPackageFileName(package));
                 reader = File.Exists(packageFilePath) ? new PackageArchiveReader(packageFilePath) : new PackageFolderReader(installPath);
             }
 
             // Store data so subsequent sequential logic doesn't have to re-lookup paths
-            packageDataMap.TryAdd(downloadTask, (reader, installPath));
+            packageDataMap.TryAdd(package, (reader, installPath));
         }).ConfigureAwait(false);
 
         // Sequential Decision & File Location
@@ -149,9 +149,9 @@ public async ValueTask<InstalledExtensionPackages> InstallAsync(CancellationToke
                 packageSourceInstalled = "framework";
             }
 
-            if (packageSourceInstalled == "local" && !IsFrameworkPackage(_logger, file, installPath))
+            if (packageSourceInstalled == "local" && !IsPackageFileInstalled(_logger, file, installPath))
             {
-                throw new ExtensionLoadException(string.Format(CultureInfo.CurrentCulture, Resources2.PackageNotInstalledCorrectly(), package.Id));
+                throw new ExtensionLoadException(string.Format(CultureInfo.CurrentCulture, PackageLoaderResources.PackageNotInstalledCorrectly(), package.Id));
             }
 
             dependentPackages.Add(new ResolvedPackage(package.Id,

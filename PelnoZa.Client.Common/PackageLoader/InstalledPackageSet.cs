@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using PelnoZa.Client.Common.PackageLoader;
 
-sealed class InstalledPackageSet : PelnoZa.Client.Common.PackageLoader.IInstallablePackageSet
+sealed class InstalledPackageSet : IInstallablePackageSet
 {
     readonly InstalledExtensionPackages installedPackages;
 
@@ -20,8 +20,8 @@ sealed class InstalledPackageSet : PelnoZa.Client.Common.PackageLoader.IInstalla
 
     public Exception Exception => null;
 
-    public ValueTask<PelnoZa.Client.Common.PackageLoader.InstalledExtensionPackages> InstallAsync(CancellationToken cancellationToken, Action<string> acquiring = null)
+    public ValueTask<InstalledExtensionPackages> InstallAsync(CancellationToken cancellationToken, Action<string> acquiring = null)
     {
-        return new ValueTask<PelnoZa.Client.Common.PackageLoader.InstalledExtensionPackages>(installedPackages);
+        return new ValueTask<InstalledExtensionPackages>(installedPackages);
     }
 }

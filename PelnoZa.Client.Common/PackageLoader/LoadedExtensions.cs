@@ -54,7 +54,7 @@ namespace PelnoZa.Client.Common.PackageLoader
                 var loadedExtensionAssembly = alc.LoadAssembly(assemblyPath, GetEnvironment().PackagesToForceLoadInDefaultContext.Contains(package.GetDisplayName()));
 
                 IEnumerable<Type> types = loadedExtensionAssembly.GetExportedTypes()
-                    .Where(_ => _.IsClass && !_.IsAbstract && typeof(TExtensionEntryPoint).IsAssignableFrom(_));
+                    .Where(exportedType => exportedType.IsClass && !exportedType.IsAbstract && typeof(TExtensionEntryPoint).IsAssignableFrom(exportedType));
                 foreach (var type in types.DefaultIfEmpty())
                 {
                     if (type is null)
@@ -63,8 +63,8 @@ namespace PelnoZa.Client.Common.PackageLoader
                         continue;
                     }
 
-                    var ctor = type.GetConstructors().FirstOrDefault(_ => ValidateConstructor(_)) ??
-                        throw new ExtensionLoadException(string.Format(CultureInfo.CurrentCulture, Resources2.PackageLoader_MissingDefaultConstructor, package.GetDisplayName(), typeof(TExtensionEntryPoint).Name));
+                    var ctor = type.GetConstructors().FirstOrDefault(constructor => ValidateConstructor(constructor)) ??
+                        throw new ExtensionLoadException(string.Format(CultureInfo.CurrentCulture, PackageLoaderResources.PackageLoader_MissingDefaultConstructor, package.GetDisplayName(), typeof(TExtensionEntryPoint).Name));
 
                     metadataList.Add(new ExtensionMetadata(package.GetDescription(), assemblyPath, type.Namespace, type.Name, type, ctor, package, GetEnvironment()));
 
@@ -114,16 +114,16 @@ namespace PelnoZa.Client.Common.PackageLoader
         {
             if (builtInPackageNames.Contains(package.GetDisplayName()))
             {
-                throw new ExtensionLoadException(string.Format(CultureInfo.CurrentCulture, Resources2.PackageLoader_PackageExtensionMissingFromDist, package.GetDisplayName()));
+                throw new ExtensionLoadException(string.Format(CultureInfo.CurrentCulture, PackageLoaderResources.PackageLoader_PackageExtensionMissingFromDist, package.GetDisplayName()));
             }
         }
-        private bool ValidateConstructor(ConstructorInfo _)
+        private bool ValidateConstructor(ConstructorInfo constructor)
         {
-            var parameters = _.GetParameters();
+            var parameters = constructor.GetParameters();
 
             var validParameterTypes = new[] { typeof(ILoggerFactory), typeof(IContentPackageLoaderEnvironment), typeof(IDisplayable) };
 
-            if (parameters.Any(_ => !validParameterTypes.Contains(_.ParameterType)))
+            if (parameters.Any(parameter => !validParameterTypes.Contains(parameter.ParameterType)))
             {
                 return false;
             }
@@ -156,7 +156,7 @@ namespace PelnoZa.Client.Common.PackageLoader
                         }
                         else
                         {
-                            throw new InvalidOperationException(Resources2.PackageLoader_ConstructParameters);
+                            throw new InvalidOperationException(PackageLoaderResources.PackageLoader_ConstructParameters);
                         }
                     }
                     return (TExtensionEntryPoint)extensionMetadata.ExtensionConstructor.Invoke(constructorArgs);
@@ -168,7 +168,7 @@ namespace PelnoZa.Client.Common.PackageLoader
             }
             catch (Exception exception)
             {
-                throw new ExtensionLoadException(string.Format(CultureInfo.CurrentCulture, Resources2.PackageLoader_ConstructorNotFound, extensionMetadata.GetExtensionType().FullName), exception);
+                throw new ExtensionLoadException(string.Format(CultureInfo.CurrentCulture, PackageLoaderResources.PackageLoader_ConstructorNotFound, extensionMetadata.GetExtensionType().FullName), exception);
             }
         }
 

@@ -42,11 +42,11 @@ namespace NuGet.Packaging
                     return Enumerable.Empty<string>();
                 return Directory.EnumerateFiles(path, search, recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
             }
-            catch (UnauthorizedAccessException ex)
+            catch (UnauthorizedAccessException)
             {
                 return Enumerable.Empty<string>();
             }
-            catch (DirectoryNotFoundException ex)
+            catch (DirectoryNotFoundException)
             {
                 return Enumerable.Empty<string>();
             }
@@ -61,10 +61,10 @@ namespace NuGet.Packaging
                 string path = PathUtility.EnsureTrailingSlash(Path.Combine(root, relativePath));
                 return !Directory.Exists(path) ? Enumerable.Empty<string>() : Directory.EnumerateDirectories(path);
             }
-            catch (UnauthorizedAccessException ex)
+            catch (UnauthorizedAccessException)
             {
             }
-            catch (DirectoryNotFoundException ex)
+            catch (DirectoryNotFoundException)
             {
             }
             return Enumerable.Empty<string>();
@@ -75,15 +75,15 @@ namespace NuGet.Packaging
             return EnumerateFilesInPath(root, string.Empty, search, false);
         }
 
-        private static bool IsPackageFileForIdentity(PackageIdentity pI, string s)
+        private static bool IsPackageFileForIdentity(PackageIdentity packageIdentity, string path)
         {
-            string id = pI.Id;
-            string strB = Path.GetFileNameWithoutExtension(s);
-            if (strB.Length > id.Length)
+            string id = packageIdentity.Id;
+            string fileName = Path.GetFileNameWithoutExtension(path);
+            if (fileName.Length > id.Length)
             {
                 NuGetVersion result;
-                if (NuGetVersion.TryParse(strB.Substring(id.Length + 1), out result))
-                    return result.Equals((SemanticVersion)pI.Version);
+                if (NuGetVersion.TryParse(fileName.Substring(id.Length + 1), out result))
+                    return result.Equals((SemanticVersion)packageIdentity.Version);
             }
             return false;
         }
@@ -106,17 +106,14 @@ namespace NuGet.Packaging
             IEnumerable<string> nuspecs;
             if (packageIdentity == null)
                 throw new ArgumentNullException(nameof(packageIdentity));
-            if ((SemanticVersion)packageIdentity.Version == (SemanticVersion)null)
-                throw new ArgumentException(string.Format((IFormatProvider)CultureInfo.CurrentCulture, "{0}: {1}", (object)"LocalPackageSearchPath", (object)"Value cannot be null or empty."), "packageIdentity");
+            if (packageIdentity.Version == null)
+                throw new ArgumentException(string.Format(CultureInfo.CurrentCulture, "{0}: {1}", "LocalPackageSearchPath", "Value cannot be null or empty."), "packageIdentity");
             if (packagePathResolver == null)
                 throw new ArgumentNullException(nameof(packagePathResolver));
-            packageIdentity.Id.ToLowerInvariant();
-            NuGetVersion result = packageIdentity.Version;
             string root = packagePathResolver.Root;
-            string str = Path.Combine(packagePathResolver.GetPackageDirectoryName(packageIdentity), packagePathResolver.GetManifestFileName(packageIdentity));
-            nuspecPath = str;
+            nuspecPath = Path.Combine(packagePathResolver.GetPackageDirectoryName(packageIdentity), packagePathResolver.GetManifestFileName(packageIdentity));
             nuspecs = CreatePathLookupIterator(root, nuspecPath);
-            if (result == (SemanticVersion)null)
+            if (packageIdentity.Version == null)
                 return nuspecs;
             List<string> list = new List<string>();
             foreach (string nuspec in nuspecs)
@@ -126,11 +123,10 @@ namespace NuGet.Packaging
                 {
                     try
                     {
-                        PackageFolderReader r = new PackageFolderReader(Path.GetDirectoryName(nuspec));
-                        using (r)
+                        using (var reader = new PackageFolderReader(Path.GetDirectoryName(nuspec)))
                         {
-                            string id = r.NuspecReader.GetId();
-                            NuGetVersion version = r.NuspecReader.GetVersion();
+                            string id = reader.NuspecReader.GetId();
+                            NuGetVersion version = reader.NuspecReader.GetVersion();
 
                             if (string.Equals(id, packageIdentity.Id, StringComparison.OrdinalIgnoreCase) && (version == packageIdentity.Version))
                             {

@@ -12,7 +12,6 @@ using System.Globalization;
 using System.Security.Cryptography;
 using PelnoZa.Client.Common.PackageLoader;
 using ILogger = NuGet.Common.ILogger;
-using NLog = Microsoft.Extensions.Logging.ILogger;
 
 /// <summary>
 /// Loader that resolves packages and their dependencies from NuGet sources.
@@ -35,12 +34,12 @@ internal sealed class PackageGraphLoader : IPackageSetLoader
     public PackageGraphLoader(ISourceSettings sourceSettings,
         IDependencyFilter dependencyFilter,
         bool cacheNugetResults,
-        NLog Logger)
+        Microsoft.Extensions.Logging.ILogger logger)
     {
         _sourceSettings = sourceSettings;
         _dependencyFilter = dependencyFilter;
         _cacheNugetResults = cacheNugetResults;
-        _logger = new NuGetLoggerAdapter(Logger);
+        _logger = new NuGetLoggerAdapter(logger);
         var sourceRepositoryProvider = new SourceRepositoryProvider( _sourceSettings.NugetSourceProvider, Repository.Provider.GetCoreV3());
         _sourceRepository = sourceRepositoryProvider.GetRepositories();
             
@@ -71,13 +70,13 @@ internal sealed class PackageGraphLoader : IPackageSetLoader
 
             List<string> requestedPackages = new();
 
-            foreach (var resource in dependencyCollector.GetPackageConfigurations())
+            foreach (var configuration in dependencyCollector.GetPackageConfigurations())
             {
-                var identity = await ResolvePackageIdentity(resource, cacheContext, _sourceRepository, cancellationToken).ConfigureAwait(false);
+                var identity = await ResolvePackageIdentity(configuration, cacheContext, _sourceRepository, cancellationToken).ConfigureAwait(false);
                 if (identity == null)
                 {
                     // Package could not be resolved
-                    throw new ExtensionLoadException(string.Format(CultureInfo.CurrentCulture, Resources2.PackageResolverException_CouldNotFindPackage, resource.Package));
+                    throw new ExtensionLoadException(string.Format(CultureInfo.CurrentCulture, PackageLoaderResources.PackageResolverException_CouldNotFindPackage, configuration.Package));
                 }
 
                 explicitlyRequestedPackages.Add(identity.Id);
@@ -95,7 +94,7 @@ internal sealed class PackageGraphLoader : IPackageSetLoader
                 if (identity == null)
                 {
                     // Package could not be resolved
-                    throw new ExtensionLoadException(string.Format(CultureInfo.CurrentCulture, Resources2.PackageResolverException_CouldNotFindPackageForExtensionProviderPackage, dependency.Id));
+                    throw new ExtensionLoadException(string.Format(CultureInfo.CurrentCulture, PackageLoaderResources.PackageResolverException_CouldNotFindPackageForExtensionProviderPackage, dependency.Id));
                 }
 
                 extensionCategoryProviders.Add(identity.Id);
@@ -204,7 +203,7 @@ internal sealed class PackageGraphLoader : IPackageSetLoader
     /// <summary>
     /// Attempts to resolve a package from our list of repositories
     /// </summary>
-    private Task<PackageIdentity?> ResolvePackageIdentity(PackageExtensionConfiguration resource,  SourceCacheContext cacheContext, IEnumerable<SourceRepository> repositories, CancellationToken token) => ResolvePackageIdentity(resource.Package, VersionRange.Parse(resource.Version), resource.PreRelease, cacheContext, repositories, token);
+    private Task<PackageIdentity?> ResolvePackageIdentity(PackageExtensionConfiguration configuration,  SourceCacheContext cacheContext, IEnumerable<SourceRepository> repositories, CancellationToken token) => ResolvePackageIdentity(configuration.Package, VersionRange.Parse(configuration.Version), configuration.PreRelease, cacheContext, repositories, token);
 
     /// <summary>
     /// Resolves the dependency info of a package and, recursively, of its dependencies.

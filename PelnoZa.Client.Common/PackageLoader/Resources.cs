@@ -10,7 +10,7 @@ namespace PelnoZa.Client.Common.PackageLoader
         internal const string NugetResolver_SelectedPreviewPackage = "selected the preview package ";
     }
 
-    internal static class Resources2
+    internal static class PackageLoaderResources
     {
         internal const string PackageResolverException_CouldNotFindPackage = "Could not find the package {0} in any source.";
         internal const string PackageResolverException_CouldNotFindPackageForExtensionProviderPackage = "Could not find the extension provider package {0} in any source.";
@@ -21,6 +21,6 @@ namespace PelnoZa.Client.Common.PackageLoader
 
         internal static string PackageNotInstalledCorrectly() => "The package {0} was not installed correctly.";
 
-        internal static string sg() => "The extensions directory must be a fully qualified path.";
+        internal static string ExtensionsDirectoryNotFullyQualified() => "The extensions directory must be a fully qualified path.";
     }
 }

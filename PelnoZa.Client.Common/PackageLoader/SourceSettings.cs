@@ -68,17 +68,17 @@ namespace PelnoZa.Client.Common.PackageLoader
         }
         private sealed class InMemoryPackageSourceProvider : IPackageSourceProvider
         {
-            private readonly List<PackageSource> testSources;
+            private readonly List<PackageSource> packageSources;
             private EventHandler _packageSourcesChanged;
 
             public InMemoryPackageSourceProvider(IEnumerable<PackageSource> sources)
             {
-                this.testSources = sources.ToList();
+                this.packageSources = sources.ToList();
             }
 
             public string ActivePackageSourceName
             {
-                get { return this.testSources.LastOrDefault().Name; }
+                get { return this.packageSources.LastOrDefault().Name; }
             }
 
             public string DefaultPushSource
@@ -115,12 +115,12 @@ namespace PelnoZa.Client.Common.PackageLoader
 
             public PackageSource GetPackageSourceByName(string name)
             {
-                return this.testSources.FirstOrDefault(s => s.Name == name);
+                return this.packageSources.FirstOrDefault(s => s.Name == name);
             }
 
             public PackageSource GetPackageSourceBySource(string source)
             {
-                return this.testSources.FirstOrDefault(s => s.Source == source);
+                return this.packageSources.FirstOrDefault(s => s.Source == source);
             }
 
             public bool IsPackageSourceEnabled(string name)
@@ -136,12 +136,12 @@ namespace PelnoZa.Client.Common.PackageLoader
 
             public IEnumerable<PackageSource> LoadPackageSources()
             {
-                return this.testSources;
+                return this.packageSources;
             }
 
             public void AddPackageSource(PackageSource source)
             {
-                this.testSources.Add(source);
+                this.packageSources.Add(source);
             }
 
             public void DisablePackageSource(string name)
@@ -167,20 +167,20 @@ namespace PelnoZa.Client.Common.PackageLoader
                 PackageSource source = this.GetPackageSourceByName(name);
                 if (source != null)
                 {
-                    this.testSources.Remove(source);
+                    this.packageSources.Remove(source);
                 }
             }
 
             public void SaveActivePackageSource(PackageSource source)
             {
-                this.testSources.Add(source);
+                this.packageSources.Add(source);
             }
 
             public void SavePackageSources(IEnumerable<PackageSource> sources)
             {
                 var savedSources = sources.ToList();
-                this.testSources.Clear();
-                this.testSources.AddRange(savedSources);
+                this.packageSources.Clear();
+                this.packageSources.AddRange(savedSources);
             }
 
             public void UpdatePackageSource(
@@ -193,7 +193,7 @@ namespace PelnoZa.Client.Common.PackageLoader
 
             public IReadOnlyList<PackageSource> LoadAuditSources()
             {
-                return this.testSources;
+                return this.packageSources;
             }
 
             public void SaveAuditSources(IEnumerable<PackageSource> sources)

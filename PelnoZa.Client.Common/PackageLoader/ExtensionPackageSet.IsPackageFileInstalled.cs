@@ -5,7 +5,7 @@ internal sealed partial class ExtensionPackageSet
 	/// <summary>
 	/// Whether the package's file is really there in its install folder.
 	/// </summary>
-	private static bool IsFrameworkPackage(ILogger logger, string file, string installPath)
+	private static bool IsPackageFileInstalled(ILogger logger, string file, string installPath)
 	{
 		var installed = file is not null && File.Exists(Path.Combine(installPath, file));
 		if (!installed)
