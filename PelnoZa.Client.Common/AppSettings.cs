@@ -74,7 +74,7 @@ namespace PelnoZa.Client.Common
                     .AddJsonFile("appsettings.json",  optional: false, reloadOnChange: true)
                     .AddEnvironmentVariables("PelnoZa.Client.Common.")
                     .Build();
-                configurationLoadState.Configuration2 = new ConfigurationBuilder()
+                configurationLoadState.EnvironmentConfiguration = new ConfigurationBuilder()
                     .AddConfiguration(partialConfig)
                     .SetBasePath(AppSettings.ApplicationDirectory)
                     .AddCommandLine(args)
@@ -86,8 +86,8 @@ namespace PelnoZa.Client.Common
                     .Build();
 
                 Configuration = ConfigurationBuilderHelper.AddPackageConfiguration(new ConfigurationBuilder(),
-                        new Action<PackageConfigurationSource>(configurationLoadState.ConfigurePackageSource))
-                    .AddConfiguration(configurationLoadState.Configuration2)
+                        configurationLoadState.ConfigurePackageSource)
+                    .AddConfiguration(configurationLoadState.EnvironmentConfiguration)
                     .Build();
                 SetupLocalAppSettings();
             }
@@ -144,8 +144,8 @@ namespace PelnoZa.Client.Common
             // Like GetAppDisplayName, this method is implemented with IConfiguration rather than by deferring to
             // Configuration as it must be called from the ConfigurationBuilder before Configuration has been built.
             var appDataDirectory = Path.Combine(
-                @Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                @"Misalix",
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                "Misalix",
                 GetAppDisplayName(configuration));
             return appDataDirectory ?? string.Empty;
         }
@@ -160,9 +160,7 @@ namespace PelnoZa.Client.Common
                 // rolling log file name contains a placeholder Guid tag that needs to be replaced with the actual Guid
                 var rawLogPath = Configuration.GetValue<string>("LOG_FILE_NAME");
                 var guidPlaceholderTag = "%7B00000000-0000-0000-0000-000000000000%7D";
-                Guid useClientLogId = ClientLogId;
-                var fileName = rawLogPath.Replace(guidPlaceholderTag, useClientLogId.ToString());
-                return fileName;
+                return rawLogPath.Replace(guidPlaceholderTag, ClientLogId.ToString());
             }
         }
 
@@ -305,8 +303,7 @@ namespace PelnoZa.Client.Common
                     // with the new value.
                     if (LocalAppSettings.InstallationId == Guid.Empty)
                     {
-                        var newInstallationId = Guid.NewGuid();
-                        InstallationId = newInstallationId;
+                        InstallationId = Guid.NewGuid();
                         SaveLocalAppSettings();
                     }
 
@@ -372,7 +369,7 @@ namespace PelnoZa.Client.Common
         private sealed partial class ConfigurationLoadState
         {
             public bool RequireEnvironmentApiConfiguration;
-            public IConfigurationRoot Configuration2;
+            public IConfigurationRoot EnvironmentConfiguration;
         }
     }
 }

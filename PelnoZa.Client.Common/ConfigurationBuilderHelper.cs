@@ -20,7 +20,7 @@ namespace PelnoZa.Client.Common
         {
             public void ConfigurePackageSource(PackageConfigurationSource source)
             {
-                source.Configuration = Configuration2;
+                source.Configuration = EnvironmentConfiguration;
                 source.Required = RequireEnvironmentApiConfiguration;
             }
         }

@@ -31,12 +31,10 @@ public class EventLoggerSink : ILogEventSink
         {
             formatter?.Format(logEvent, stringWriter);
             string renderedEvent = stringWriter.GetStringBuilder().ToString();
-            var emsg = renderedEvent;
 
             var handler = OnLog;
             if (handler == null) return;
-            LogEventLevel lvl = logEvent.Level;
-            handler(this, new OnLogEventArgs { level = lvl.ToString(), message = emsg });
+            handler(this, new OnLogEventArgs { level = logEvent.Level.ToString(), message = renderedEvent });
         }
         finally
         {

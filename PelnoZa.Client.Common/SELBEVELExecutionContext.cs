@@ -42,7 +42,7 @@ namespace PelnoZa.Client.Common
 			{
 				Directory.CreateDirectory(LogsRootPath);
 			}
-			SetDynamoPathVariables(useRootLogsPath || AppSettings.LogFileRetentionDays == 0 ? LogsRootPath : Path.Combine(LogsRootPath, GetLogsFolderName()));
+			SetLogsPath(useRootLogsPath || AppSettings.LogFileRetentionDays == 0 ? LogsRootPath : Path.Combine(LogsRootPath, GetLogsFolderName()));
 			Registry.SetValue("HKEY_CURRENT_USER\\SOFTWARE\\Dynamo\\Dynamo Core\\2.1", "RootModelPath", LogsPath);
 			if (!Directory.Exists(LogsPath))
 			{
@@ -63,7 +63,7 @@ namespace PelnoZa.Client.Common
 			set { _loggerFactory = value; }
 		}
 		public static string LogsPath => logsPath;
-		private static void SetDynamoPathVariables(string logspath) => logsPath = logspath;
+		private static void SetLogsPath(string path) => logsPath = path;
 
 		// Static method to create (if necessary) and get CurrentContext singleton instance
 		public static SELBEVELExecutionContext Create(bool useRootLogsPath, string logFileName)

@@ -9,7 +9,7 @@ namespace PelnoZa.Client.Common.Http;
 
 public class RestApi
 {
-    private static readonly ILogger logger = SELBEVELExecutionContext.loggerFactory.CreateLogger(nameof(PelnoZa.Client.Common.Http.RestApi));
+    private static readonly ILogger logger = SELBEVELExecutionContext.loggerFactory.CreateLogger(nameof(RestApi));
 
     private static readonly string userAgent = $"PelnoZaClient/{Assembly.GetEntryAssembly().GetName().Version}" +
                                                $" (+https://client-info.example)";
@@ -72,7 +72,7 @@ public class RestApi
 
     public static event EventHandler<ServiceValueUpdatedEventArgs<User>> UserChanged;
 
-    public static TFI.Web.Contracts.Common.User CurrentUser
+    public static User CurrentUser
     {
         get
         {
