@@ -26,7 +26,7 @@ internal sealed partial class AggregatePackageSet : IInstallablePackageSet
     public bool IsValid => _packages.All(o => o.IsValid);
     public Exception? Exception => _exception;
 
-    public async ValueTask<InstalledExtensionPackages> InstallAsync(CancellationToken cancellationToken, Action<string>? logger = null)
+    public async ValueTask<InstalledExtensionPackages> InstallAsync(CancellationToken cancellationToken, Action<string>? progress = null)
     {
         if (IsValid == false)
         {
@@ -37,7 +37,7 @@ internal sealed partial class AggregatePackageSet : IInstallablePackageSet
 
         foreach (var item in _packages)
         {
-            var result = await item.InstallAsync(cancellationToken, logger);
+            var result = await item.InstallAsync(cancellationToken, progress);
             installed.AddRange(result.Enumerate());
         }
 
